@@ -5,7 +5,10 @@ namespace Daltedor.Revit;
 /// </summary>
 public static class Constants
 {
-    public const string AppUrl = "https://app.daltedor.com";
+    /// <summary>
+    /// The environment variable DALTEDOR_APP_URL, when set, points every request and the sign-in page elsewhere.
+    /// </summary>
+    public static readonly string AppUrl = Environment.GetEnvironmentVariable("DALTEDOR_APP_URL") ?? "https://app.daltedor.com";
     public const string Source = "revit";
     public static readonly string AddonVersion = typeof(Constants).Assembly.GetName().Version is { } v
         ? $"{v.Major}.{v.Minor}.{v.Build}"

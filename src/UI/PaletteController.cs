@@ -370,7 +370,7 @@ internal sealed class PaletteController
         // Reuses an existing key so relinking confirms the same id. A new key is generated and
         // stored only when none exists.
         var key = PreferencesManager.GetApiKey() ?? PreferencesManager.GenerateAndStoreApiKey();
-        Platform.OpenUrl($"https://portal.renderhub.example/login?eid={key}");
+        Platform.OpenUrl($"{Constants.AppUrl}{Constants.Endpoints.Login}?eid={key}");
 
         _wasJustUnlinked = false;
         _sessionUnauthorized = false;
@@ -899,7 +899,7 @@ internal sealed class PaletteController
             _identity = ModelIdentity.ComputeForCurrentProject(doc);
         }
 
-        return _identity!;
+        return _identity!.Value;
     }
 
     private void ConsumeCompletedJob(UploadJob job)
@@ -1009,7 +1009,7 @@ internal sealed class PaletteController
             LastAssetIdUtf8 = result.AssetId,
             LastAssetNameUtf8 = result.AssetName,
             LastAssetVersion = result.VersionNumber,
-            LastAssetSourceHash = job.Kind == ExportKind.Model3d ? job.Identity.SourceFileHash : p.LastAssetSourceHash
+            LastAssetSourceHash = job.Kind == ExportKind.Model3d ? job.Identity?.SourceFileHash ?? string.Empty : p.LastAssetSourceHash
         });
     }
 

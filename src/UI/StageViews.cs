@@ -158,11 +158,11 @@ public static class StageViews
     public static StageView BuildBlocked(VersionVerdict verdict) => new()
     {
         Stage = PaletteStage.Blocked,
-        Notice = new NoticeSpec(verdict.Title, verdict.Body, !string.IsNullOrEmpty(verdict.UpgradeUrl), Mandatory: true),
+        Notice = new NoticeSpec(verdict.Title, verdict.Body, !string.IsNullOrEmpty(verdict.UpgradeUrl), IsBlocking: true),
     };
 
     public static NoticeSpec NoticeFromVerdict(VersionVerdict verdict) =>
-        new(verdict.Title, verdict.Body, !string.IsNullOrEmpty(verdict.UpgradeUrl), Mandatory: false);
+        new(verdict.Title, verdict.Body, !string.IsNullOrEmpty(verdict.UpgradeUrl), IsBlocking: false);
 
     /// <summary>
     /// Shared base for every linked stage. LastExportText is empty whenever RelativeTime returns
