@@ -22,7 +22,7 @@ public class GlbExportTests
     /// <summary>
     /// A wall (textured, 24 x 12 inches), a window placed by an instance transform and a roof (plain colour).
     /// </summary>
-    private static (Document Doc, View3D View, Element[] Elements) House(string texturePath)
+    internal static (Document Doc, View3D View, Element[] Elements) House(string texturePath)
     {
         var doc = new Document("House");
         var bitmap = new Asset(
@@ -52,7 +52,7 @@ public class GlbExportTests
         return (doc, view, [wall, window, roof]);
     }
 
-    private static string TextureFile()
+    internal static string TextureFile()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("glb-tests").FullName, "brick.png");
         using var image = new Image(8, 8);

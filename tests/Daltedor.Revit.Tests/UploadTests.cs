@@ -1,5 +1,6 @@
 using System.Net.Http;
 using Daltedor.Revit.Services;
+using Daltedor.Revit.Services.GlbExport;
 using Daltedor.Revit.UI;
 using Daltedor.Server;
 using Microsoft.AspNetCore.Builder;
@@ -82,28 +83,44 @@ public class UploadTests(ServerFixture server) : IClassFixture<ServerFixture>
     [Fact]
     public async Task ImageJobEndsWithAWebUrlThatOpens()
     {
-        var job = new UploadJob { Kind = ExportKind.Image, ApiKey = await LinkedKeyAsync(), DisplayNameFallback = "Tower", ImageBase64 = Png };
+        // As the controller builds it: the active 3D view captured by Revit's image export.
+        var (doc, view, _) = GlbExportTests.House(GlbExportTests.TextureFile());
+        var image = ImageCaptureService.CaptureViewAsBase64(doc, view);
+        var job = new UploadJob { Kind = ExportKind.Image, ApiKey = await LinkedKeyAsync(), DisplayNameFallback = doc.Title, ImageBase64 = image };
         var result = await RunAsync(job);
         Assert.True(result.Success, result.FailureMessage);
-        Assert.Contains(Png, await Browser.GetStringAsync(result.WebUrl));
+        Assert.Contains(image, await Browser.GetStringAsync(result.WebUrl));
     }
 
     [Fact]
     public async Task ModelJobRunsEachPhaseAndASecondExportBecomesVersion2()
     {
+        // As the controller builds it: the GLB of the visible elements, the model's identity and a thumbnail.
+        var (doc, view, _) = GlbExportTests.House(GlbExportTests.TextureFile());
+        doc.PathName = @"C:\Projects\Tower.rvt";
+        var request = new GlbExportRequest { Document = doc, Scope = ExportScope.Visible, SourceView = view, WebpQuality = 85 };
+        UploadJob Export(string key) => new()
+        {
+            Kind = ExportKind.Model3d,
+            ApiKey = key,
+            DisplayNameFallback = doc.Title,
+            Identity = ModelIdentity.ComputeForCurrentProject(doc),
+            ThumbnailDataUrl = ImageCaptureService.CaptureViewAsBase64(doc, view),
+            GlbBytes = GlbExportService.Build(request, new Progress<ExportProgress>(), default),
+        };
         var key = await LinkedKeyAsync();
-        var job = ModelJob(key);
+        var job = Export(key);
         var phases = new List<UploadPhase>();
         job.OnPhaseChanged = () => phases.Add(job.Phase);
 
         var first = await RunAsync(job);
-        var second = await RunAsync(ModelJob(key));
+        var second = await RunAsync(Export(key));
 
         Assert.Equal(
             [UploadPhase.RequestingUrl, UploadPhase.SendingBytes, UploadPhase.Finalizing, UploadPhase.AttachingThumbnail, UploadPhase.Done],
             phases);
         Assert.True(first.Success, first.FailureMessage);
-        Assert.Equal((first.AssetId, "Tower", 1), (job.Result!.AssetId, first.AssetName, first.VersionNumber));
+        Assert.Equal((first.AssetId, doc.Title, 1), (job.Result!.AssetId, first.AssetName, first.VersionNumber));
         Assert.Equal((first.AssetId, 2, false), (second.AssetId, second.VersionNumber, second.RecoveredFromConflict));
         Assert.Contains("Version 2", await Browser.GetStringAsync(second.WebUrl));
     }
