@@ -97,7 +97,7 @@ public class DaltedorApp : IExternalApplication
 
     static BitmapImage? LoadEmbeddedImage(string resourceName)
     {
-        Stream? stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
+        using Stream? stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
         if (stream is null)
         {
             return null;

@@ -50,9 +50,11 @@ public class ServicesTests
     }
 
     [Fact]
-    public void TextureResolverTakesTheFirstBitmapAndConvertsItsSize()
+    public void TextureResolverTakesTheFirstColourBitmapAndConvertsItsSize()
     {
         var png = WritePng();
+        var bump = new AssetProperty("generic_bump_map");
+        bump.AddConnectedAsset(new Asset("UnifiedBitmapSchema", new AssetPropertyString(UnifiedBitmap.UnifiedbitmapBitmap, WritePng())));
         var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
 
         var texture = Resolve(Bitmap($"{missing}| |{png}", new AssetPropertyDistance(UnifiedBitmap.TextureRealWorldScaleX, 24, UnitTypeId.Inches),
@@ -62,6 +64,7 @@ public class ServicesTests
         Assert.Equal((png, 2d, 1d, 0.5, 0d), (texture.AbsolutePath, texture.ScaleUFeet, texture.ScaleVFeet, texture.OffsetUFeet, texture.OffsetVFeet));
         Assert.Null(Resolve(Bitmap(missing), Bitmap(png)));
         Assert.Equal(png, Resolve(new AssetProperty("plain"), Bitmap(png))!.AbsolutePath);
+        Assert.Equal(png, Resolve(bump, Bitmap(png))!.AbsolutePath);
     }
 
     private static AssetProperty Bitmap(string path, params AssetProperty[] extra)

@@ -28,6 +28,17 @@ internal static class TexturePathResolver
         @"C:\Program Files (x86)\Common Files\Autodesk Shared\Materials\2025\assetlibrary_base.fbm",
     };
 
+    /// <summary>
+    /// The colour property of each appearance schema. Bitmaps under other properties (bump, cutout,
+    /// reflectivity and the like) are no base colour.
+    /// </summary>
+    private static readonly HashSet<string> BaseColorPropertyNames = new(StringComparer.Ordinal)
+    {
+        "generic_diffuse", "ceramic_color", "concrete_color", "hardwood_color", "masonrycmu_color", "metal_color",
+        "metallicpaint_base_color", "plasticvinyl_color", "stone_color", "wallpaint_color", "opaque_albedo",
+        "surface_albedo", "layered_diffuse",
+    };
+
     public static ResolvedTexture? ResolveBaseColorTexture(Document document, ElementId materialId)
     {
         if (materialId == ElementId.InvalidElementId)
@@ -68,12 +79,12 @@ internal static class TexturePathResolver
 
     private static ResolvedTexture? FindBaseColorTexture(Asset asset)
     {
-        // The first property that links to a UnifiedBitmap with a non-empty path decides the
+        // The first colour property that links to a UnifiedBitmap with a non-empty path decides the
         // result. Later bitmaps are never tried, even when that path does not resolve.
         for (var index = 0; index < asset.Size; index++)
         {
             var property = asset[index];
-            if (property.NumberOfConnectedProperties < 1)
+            if (property.NumberOfConnectedProperties < 1 || !BaseColorPropertyNames.Contains(property.Name))
             {
                 continue;
             }

@@ -18,6 +18,7 @@ internal static class WebpEncoding
         }
         catch (Exception exception) when (
             exception is IOException
+            or UnauthorizedAccessException
             or SixLabors.ImageSharp.UnknownImageFormatException
             or SixLabors.ImageSharp.InvalidImageContentException
             or NotSupportedException)
