@@ -7,15 +7,13 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Daltedor.Revit.Services;
 using Daltedor.Revit.Services.GlbExport;
-using ElementId = Autodesk.Revit.DB.ElementId;
-using View = Autodesk.Revit.DB.View;
 
 namespace Daltedor.Revit.UI;
 
 internal sealed class PaletteController
 {
 
-	private PalettePanel? _panel;
+    private PalettePanel? _panel;
     private UIApplication? _uiApp;
 
     private ExternalEvent? _wakeEvent;
@@ -802,13 +800,12 @@ internal sealed class PaletteController
             throw new InvalidOperationException("Image scope requires an active 3D view.");
         }
 
-        var dataurl = ImageCaptureService.CaptureViewAsBase64(doc, view3d);
         return new UploadJob
         {
             Kind = ExportKind.Image,
             ApiKey = apiKey,
             DisplayNameFallback = ResolveDisplayName(doc),
-            ImageBase64 = dataurl,
+            ImageBase64 = ImageCaptureService.CaptureViewAsBase64(doc, view3d),
             Identity = IdentityFor(doc),
             HostVersion = _uiApp?.Application.VersionNumber ?? string.Empty
         };
@@ -853,9 +850,7 @@ internal sealed class PaletteController
 
         // Runs synchronously on the calling thread and may throw OperationCanceledException
         // through the job's token, which BeginExport handles as a cancel.
-        var glbBytes = GlbExportService.Build(exportRequest, new BuildProgressSink(this), job.CancellationToken);
-
-        job.GlbBytes = glbBytes;
+        job.GlbBytes = GlbExportService.Build(exportRequest, new BuildProgressSink(this), job.CancellationToken);
         return job;
     }
 
