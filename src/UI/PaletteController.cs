@@ -105,7 +105,7 @@ internal sealed class PaletteController
         _wakeEvent = ExternalEvent.Create(new WakeHandler(this));
 
         var prefs = PreferencesManager.Read();
-        _selectedRadio = ProjectFromPrefs(prefs);
+        _selectedRadio = RadioFromPrefs(prefs);
         _lastSuccessAssetName = prefs.LastAssetNameUtf8;
 
         ResolveInitialStage();
@@ -877,7 +877,7 @@ internal sealed class PaletteController
             return title;
         }
 
-        return "Revit export";
+        return Constants.ExportName;
     }
 
     /// <summary>
@@ -1012,7 +1012,7 @@ internal sealed class PaletteController
     /// Inverse of PersistSelectedScope: the Image kind wins, otherwise the stored 3D scope picks
     /// between Selected and Visible.
     /// </summary>
-    private static ExportRadioId ProjectFromPrefs(DaltedorPreferences prefs)
+    private static ExportRadioId RadioFromPrefs(DaltedorPreferences prefs)
     {
         if (prefs.LastExportKind == ExportKind.Image)
         {
