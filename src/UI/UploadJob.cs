@@ -10,7 +10,7 @@ public sealed class UploadJob
     private readonly object _resultLock = new();
     private int _phase;   // UploadPhase, stored as int for a lock-free Volatile read.
     private int _done;    // 0/1.
-    private UploadResult _result;
+    private UploadResult? _result;
 
     public required ExportKind Kind { get; init; }
     public string? ImageBase64 { get; init; }
