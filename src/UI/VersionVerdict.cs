@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace Daltedor.Revit.UI;
 
 /// <summary>
@@ -8,7 +6,7 @@ namespace Daltedor.Revit.UI;
 /// <param name="Gate">The gate outcome - which, if any, banner shows.</param>
 /// <param name="Title">The banner's bold first line (empty for <see cref="VersionGate.Ok"/>).</param>
 /// <param name="Body">A short status + instruction line (empty for <see cref="VersionGate.Ok"/>).</param>
-/// <param name="UpgradeUrl">'View Updates' target - the console's downloads page.</param>
+/// <param name="UpgradeUrl">The Upgrade button's target.</param>
 public sealed record VersionVerdict(
     VersionGate Gate = VersionGate.Ok,
     string Title = "",
