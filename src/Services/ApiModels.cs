@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Daltedor.Revit.Services;
 
 public sealed record ImageUploadResponse(string Id, string WebUrl);

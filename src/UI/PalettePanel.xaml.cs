@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
-#nullable enable
-
 namespace Daltedor.Revit.UI;
 
 /// <summary>
